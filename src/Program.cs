@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using TimeClockOBMENOWebExtensions.Classes;
 using System.Threading;
+using CommandLine;
 
 namespace TimeClockOBMENOWebExtensions
 {
@@ -29,7 +30,7 @@ namespace TimeClockOBMENOWebExtensions
             if (mutex.WaitOne(TimeSpan.Zero, true))
             {
                 Application.EnableVisualStyles();
-                if (CommandLine.Parser.Default.ParseArguments(args, options))
+                if (CommandLine.Parser.Default.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag == CommandLine.ParserResultType.Parsed)
                 {
                     WebExtensionsService.mapCommandLineOptions(options);
                     Application.SetCompatibleTextRenderingDefault(false);
