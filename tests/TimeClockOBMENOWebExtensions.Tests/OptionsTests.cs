@@ -42,6 +42,5 @@ namespace TimeClockOBMENOWebExtensions.Tests
             Assert.False(WebExtensionsService.mapCommandLineOptions(Parse("-b", sBase, "-x", "NoSuchFolder")));
             Assert.Equal(sBase + "\\NoSuchFolder", WebExtensionsService.XMLFolder);
         }
-
     }
 }
