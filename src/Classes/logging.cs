@@ -16,6 +16,7 @@ namespace TimeClockOBMENOWebExtensions.Classes
     {
         private static FileStream _fsLogFile;
         private static bool bLogFileOpen = false;
+        private static readonly object padlock = new object();
         private string _sPathToLogFile = String.Empty;
         private string _sLogFile = String.Empty;
         
@@ -55,28 +56,34 @@ namespace TimeClockOBMENOWebExtensions.Classes
                 // If another writer held the file when this call began, the message gets a marker
                 // prefix, so overlapping writes can be seen in the log.
                 bool bLastWasOpen = bLogFileOpen;
-                // The flag is static, so all instances wait on the same file.
-                do
+                // The flag and the lock are static, so all instances wait on the same file.
+                lock (padlock)
                 {
-                    Thread.Sleep(1);
-                } while (bLogFileOpen);
-                try
-                {
-                    _fsLogFile = File.Open(FullPathLogFile, FileMode.Append);
-                    bLogFileOpen = true;
-                    if( bLastWasOpen ) 
+                    do
                     {
-                        sMessage = "**WRITE AFTER FILE OPEN**" + sMessage;
+                        Thread.Sleep(1);
+                    } while (bLogFileOpen);
+                    try
+                    {
+                        _fsLogFile = File.Open(FullPathLogFile, FileMode.Append);
+                        bLogFileOpen = true;
+                        if( bLastWasOpen ) 
+                        {
+                            sMessage = "**WRITE AFTER FILE OPEN**" + sMessage;
+                        }
+                        // GetBytes never emits the byte-order mark, so appended lines carry no
+                        // preamble.
+                        byte[] encodedValue = (new UTF8Encoding(true)).GetBytes(sMessage);
+                        _fsLogFile.Write(encodedValue, 0, encodedValue.Length);
+                        _fsLogFile.Close();
+                        bLogFileOpen = false;
                     }
-                    // GetBytes never emits the byte-order mark, so appended lines carry no
-                    // preamble.
-                    byte[] encodedValue = (new UTF8Encoding(true)).GetBytes(sMessage);
-                    _fsLogFile.Write(encodedValue, 0, encodedValue.Length);
-                    _fsLogFile.Close();
-                    bLogFileOpen = false;
-                }
-                catch (Exception )
-                {
+                    catch (Exception )
+                    {
+                        // A failed write loses this message, not the file for the next ones.
+                        bLogFileOpen = false;
+                        closeLogFile();
+                    }
                 }
             }
         }
@@ -101,7 +108,7 @@ namespace TimeClockOBMENOWebExtensions.Classes
         public string sPathtoLogCopy()
         {
             string sPathToLogCopy = String.Empty;
-            _fsLogFile.Close();
+            closeLogFile();
             sPathToLogCopy = _sPathToLogFile + "\\log_email.txt";
             if( File.Exists(sPathToLogCopy))
             {
@@ -109,6 +116,7 @@ namespace TimeClockOBMENOWebExtensions.Classes
             }
             File.Copy(sLogFile,sPathToLogCopy);
             _fsLogFile = File.OpenWrite(sLogFile);            
+            _fsLogFile.Close();
             return sPathToLogCopy;
         }
 

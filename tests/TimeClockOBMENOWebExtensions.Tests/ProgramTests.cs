@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using TimeClockOBMENOWebExtensions.Classes;
 using Xunit;
 using static TimeClockOBMENOWebExtensions.Tests.StandIns;
@@ -72,14 +73,37 @@ namespace TimeClockOBMENOWebExtensions.Tests
             logging log = new logging(sBase, "test-log.txt");
             log.writeMessage("a message");
             string sCopy = log.sPathtoLogCopy();
+            log.writeMessage("after the copy");
             logging.closeLogFile();
 
             string sLog = ReadLog(sBase, "test-log.txt");
+            string sCopied = ReadLog(sBase, "log_email.txt");
             Assert.Contains(": TimeClockOBMENOWebExtensions.Tests ", sLog);
             Assert.Contains("Computer Name:" + Environment.MachineName, sLog);
-            Assert.EndsWith(": a message" + Environment.NewLine, sLog);
+            Assert.EndsWith(": a message" + Environment.NewLine, sCopied);
             Assert.Equal(sBase + "\\log_email.txt", sCopy);
-            Assert.Equal(sLog, ReadLog(sBase, "log_email.txt"));
+            Assert.StartsWith(sCopied, sLog);
+            Assert.EndsWith(": after the copy" + Environment.NewLine, sLog);
+        }
+
+        [Fact]
+        public void AFailedLogWriteDoesNotBlockLaterMessages()
+        {
+            // A full filesystem takes the open and then fails the write, as a full disk does.
+            string sFull = NewBase();
+            Process.Start("mount", "-t tmpfs -o size=16k tmpfs " + sFull).WaitForExit();
+            try
+            {
+                File.WriteAllBytes(Path.Combine(sFull, "filler"), new byte[16384]);
+                Assert.True(Task.Run(() => new logging(sFull, "test-log.txt")).Wait(10000), "logging hung after a failed write");
+                File.Delete(Path.Combine(sFull, "filler"));
+                new logging(sFull, "test-log.txt").writeMessage("logged again");
+                Assert.EndsWith(": logged again" + Environment.NewLine, ReadLog(sFull, "test-log.txt"));
+            }
+            finally
+            {
+                Process.Start("umount", "-l " + sFull).WaitForExit();
+            }
         }
 
         [Fact]
