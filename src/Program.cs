@@ -62,9 +62,14 @@ namespace TimeClockOBMENOWebExtensions
             WebExtensionsService WebExtensionsService = WebExtensionsService.Instance;
             WebExtensionsService.writeLog("Closing TimeClockOBMENOWebExtensions");
             Thread t;
-            // ToList copies the table because uploader threads remove their own entries while this
-            // loop runs. Each Join blocks until that upload finishes.
-            foreach (KeyValuePair<string, Thread> entry in WebExtensionsService.UploaderThreads.ToList())
+            // ToList copies the table, under its lock, because uploader threads remove their own
+            // entries while this loop runs. Each Join blocks until that upload finishes.
+            List<KeyValuePair<string, Thread>> entries;
+            lock (WebExtensionsService.UploaderThreads)
+            {
+                entries = WebExtensionsService.UploaderThreads.ToList();
+            }
+            foreach (KeyValuePair<string, Thread> entry in entries)
             {
                 t = entry.Value;
                 t.Join();

@@ -56,9 +56,12 @@ namespace TimeClockOBMENOWebExtensions.Classes
             
             // Removing the entry frees a slot, so checkForXMLFiles can start another file. The key
             // is the file name.
-            if (WebExtensionsService.UploaderThreads.ContainsKey(Filename))
+            lock (WebExtensionsService.UploaderThreads)
             {
-                WebExtensionsService.UploaderThreads.Remove(Filename);
+                if (WebExtensionsService.UploaderThreads.ContainsKey(Filename))
+                {
+                    WebExtensionsService.UploaderThreads.Remove(Filename);
+                }
             }
 
            

@@ -37,7 +37,7 @@ namespace TimeClockOBMENOWebExtensions.Classes
         private string _sCheckExe = String.Empty;
         /// <summary>
         /// Keyed by file name, so a file already being uploaded is never started twice. Timer
-        /// callbacks and uploader threads both touch this table.
+        /// callbacks and uploader threads both touch this table, under a lock on it.
         /// </summary>
         private Dictionary<string, Thread> uploaderThreads = new Dictionary<string,Thread>();
         private logging logging;
@@ -187,44 +187,49 @@ namespace TimeClockOBMENOWebExtensions.Classes
 
 
 
-            if (UploaderThreads.Count < MaxThreads)
+            // A finishing uploader removes its entry from another thread, so the table is read
+            // and changed under its lock.
+            lock (uploaderThreads)
             {
-                if (bDirectoryExists(XMLFolder))
+                if (UploaderThreads.Count < MaxThreads)
                 {
-                    Uploader uploader;
-                    DirectoryInfo dir = new DirectoryInfo(XMLFolder);
-                    FileInfo[] infos = dir.GetFiles().OrderBy(p => p.CreationTime).ToArray();
-                    foreach (FileInfo finfo in infos)
+                    if (bDirectoryExists(XMLFolder))
                     {
-                        if (finfo.Extension.ToLower() == ".xml")
+                        Uploader uploader;
+                        DirectoryInfo dir = new DirectoryInfo(XMLFolder);
+                        FileInfo[] infos = dir.GetFiles().OrderBy(p => p.CreationTime).ToArray();
+                        foreach (FileInfo finfo in infos)
                         {
-                            if (!UploaderThreads.ContainsKey(finfo.Name))
+                            if (finfo.Extension.ToLower() == ".xml")
                             {
-                                uploader = new Uploader();
-                                uploader.Filename = finfo.Name;
-                                Thread t = new Thread(uploader.DoWork);
-                                UploaderThreads.Add(finfo.Name, t);
-                                t.Start();
-                                writeLog("Starting uploader thread " + UploaderThreads.Count + " of " + MaxThreads);
-                            }
-                            // Checked after every file, including files already in progress, so
-                            // the loop stops as soon as the table is full.
-                            if (uploaderThreads.Count >= MaxThreads)
-                            {
-                                writeLog("checkForXMLFile:: MaxThreads " + MaxThreads.ToString() + " are busy");
-                                break; //break if we are at max uploaders
+                                if (!UploaderThreads.ContainsKey(finfo.Name))
+                                {
+                                    uploader = new Uploader();
+                                    uploader.Filename = finfo.Name;
+                                    Thread t = new Thread(uploader.DoWork);
+                                    UploaderThreads.Add(finfo.Name, t);
+                                    t.Start();
+                                    writeLog("Starting uploader thread " + UploaderThreads.Count + " of " + MaxThreads);
+                                }
+                                // Checked after every file, including files already in progress, so
+                                // the loop stops as soon as the table is full.
+                                if (uploaderThreads.Count >= MaxThreads)
+                                {
+                                    writeLog("checkForXMLFile:: MaxThreads " + MaxThreads.ToString() + " are busy");
+                                    break; //break if we are at max uploaders
+                                }
                             }
                         }
                     }
+                    else //log message
+                    {
+                        writeLog("checkForXMLFile::" + XMLFolder + " doesn't exist");
+                    }
                 }
-                else //log message
+                else //log if we have our max
                 {
-                    writeLog("checkForXMLFile::" + XMLFolder + " doesn't exist");
+                    writeLog("checkForXMLFile:: MaxThreads " + MaxThreads.ToString() + " are busy"); 
                 }
-            }
-            else //log if we have our max
-            {
-                writeLog("checkForXMLFile:: MaxThreads " + MaxThreads.ToString() + " are busy"); 
             }
         }
         
