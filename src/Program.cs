@@ -14,7 +14,7 @@ namespace TimeClockOBMENOWebExtensions
         /// Created with initial ownership. WaitOne below succeeds only in the instance holding it;
         /// later instances skip everything and exit without logging.
         /// </summary>
-        private static Mutex mutex = new System.Threading.Mutex(true, "{B5024521-7512-40C2-98BF-11EB82CDCA5B}");
+        private static Mutex mutex = new Mutex(true, "{B5024521-7512-40C2-98BF-11EB82CDCA5B}");
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
@@ -30,7 +30,7 @@ namespace TimeClockOBMENOWebExtensions
             if (mutex.WaitOne(TimeSpan.Zero, true))
             {
                 Application.EnableVisualStyles();
-                if (CommandLine.Parser.Default.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag == CommandLine.ParserResultType.Parsed)
+                if (Parser.Default.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag == ParserResultType.Parsed)
                 {
                     WebExtensionsService.mapCommandLineOptions(options);
                     Application.SetCompatibleTextRenderingDefault(false);
@@ -61,7 +61,6 @@ namespace TimeClockOBMENOWebExtensions
         {
             WebExtensionsService WebExtensionsService = WebExtensionsService.Instance;
             WebExtensionsService.writeLog("Closing TimeClockOBMENOWebExtensions");
-            Thread t;
             // ToList copies the table, under its lock, because uploader threads remove their own
             // entries while this loop runs. Each Join blocks until that upload finishes.
             List<KeyValuePair<string, Thread>> entries;
@@ -71,8 +70,7 @@ namespace TimeClockOBMENOWebExtensions
             }
             foreach (KeyValuePair<string, Thread> entry in entries)
             {
-                t = entry.Value;
-                t.Join();
+                entry.Value.Join();
                 WebExtensionsService.writeLog("Waiting for " + entry.Key + " uploader thread to finish");
             }
             WebExtensionsService.writeLog("Closed TimeClockOBMENOWebExtensions");
