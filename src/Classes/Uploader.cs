@@ -117,14 +117,13 @@ namespace TimeClockOBMENOWebExtensions.Classes
             {
                 try
                 {
-                    String MD5 = md5Hash;
                     // The checksum goes in the md5 query parameter next to the uploaded body.
                     // UploadFile throws on an HTTP error status; that is logged and counts as a
                     // failure.
-                    byte[] retval = client.UploadFile(WebExtensionsService.UploadLocation + "?md5=" + MD5, "POST", WebExtensionsService.XMLFolder + "\\" + Filename);
+                    byte[] retval = client.UploadFile(WebExtensionsService.UploadLocation + "?md5=" + md5Hash, "POST", WebExtensionsService.XMLFolder + "\\" + Filename);
                     if (retval != null)
                     {
-                        sResponse = System.Text.Encoding.ASCII.GetString(retval);
+                        sResponse = Encoding.ASCII.GetString(retval);
                         WebExtensionsService.writeLog("Upload " + Filename + " Response :: " + sResponse);
                         // Only a body of exactly "1" counts as success. Any other reply, including
                         // "1" with whitespace, leaves the file for the next scan.
