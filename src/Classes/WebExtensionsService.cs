@@ -61,14 +61,14 @@ namespace TimeClockOBMENOWebExtensions.Classes
                     if (instance == null)
                     {
                         instance = new WebExtensionsService();
-                        instance.initalize();
+                        instance.initialize();
                     }
                     return instance;
                 }
             }
         }
 
-        private void initalize()
+        private void initialize()
         {
         }
 
